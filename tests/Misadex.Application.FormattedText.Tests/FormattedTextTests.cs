@@ -92,6 +92,9 @@ public class FormattedTextTests
         Assert.Equal(
             "<span style=\"color: rgba(128, 128, 128, 1); background-color: rgba(32, 0, 0, 1)\">t</span>",
             Sanitiser.Sanitise("<span style=\"color: #808080; background-color: #200000\">t</span>"));
+
+        // A colour whose alpha is no number is not neutral, and is kept.
+        Assert.Equal("<span style=\"color: rgba(0,0,0,var(--a)\">t</span>", Sanitiser.Sanitise("<span style=\"color: rgba(0,0,0,var(--a)\">t</span>"));
     }
 
     [Fact]

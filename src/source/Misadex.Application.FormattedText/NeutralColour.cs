@@ -63,7 +63,7 @@ internal static partial class NeutralColour {
 
 		if (Functional().Match(text) is { Success: true } functional) {
 			string[] parts = functional.Groups[1].Value.Split([',', ' ', '/'], StringSplitOptions.RemoveEmptyEntries);
-			if (parts.Length is 3 or 4 && parts.Take(3).All(part => double.TryParse(part, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))) {
+			if (parts.Length is 3 or 4 && parts.Take(3).All(part => double.TryParse(part, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)) && (parts.Length is 3 || double.TryParse(parts[3].EndsWith('%') ? parts[3][..^1] : parts[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))) {
 				int[] channels = parts.Take(3).Select(part => (int) Math.Round(double.Parse(part, System.Globalization.CultureInfo.InvariantCulture))).ToArray();
 				double alpha = 1;
 				if (parts.Length is 4)
