@@ -5,7 +5,6 @@ using AngleSharp;
 using AngleSharp.Css.Dom;
 using AngleSharp.Dom;
 using AngleSharp.Html.Dom;
-using AngleSharp.Text;
 using Ganss.Xss;
 
 namespace Misadex.Application.FormattedText;
@@ -51,7 +50,7 @@ public sealed partial class FormattedTextSanitiser
                 removing.Tag.TextContent = string.Empty;
             }
         };
-        sanitizer.FilterUrl += (_, filtering) => filtering.SanitizedUrl = Filtered(filtering.Tag, filtering.OriginalUrl)!;
+        sanitizer.FilterUrl += (_, filtering) => filtering.SanitizedUrl = Filtered(filtering.Tag, filtering.OriginalUrl);
     }
 
     public FormattedTextRules Rules { get; }
@@ -100,12 +99,11 @@ public sealed partial class FormattedTextSanitiser
 
     internal IElement SanitisedBody(string html)
     {
-        var parser = sanitizer.HtmlParserFactory.Invoke();
-        IHtmlDocument document = parser.ParseDocument(BodyPrefix + html);
+        IHtmlDocument document = sanitizer.HtmlParserFactory().ParseDocument(BodyPrefix + html);
         WithFontsAsSpans(document);
         sanitizer.SanitizeDom(document, document.Body!);
 
-        var body = (IHtmlElement)document.Body!;
+        var body = document.Body!;
         Tidy(body);
         return body;
     }
