@@ -54,10 +54,10 @@ internal static partial class NeutralColour {
 			string digits = hex.Groups[1].Value;
 			if (digits.Length is 3 or 4) digits = string.Concat(digits.Select(digit => new string(digit, 2)));
 
-			int red = Convert.ToInt32(digits[..2], GreyChroma);
-			int green = Convert.ToInt32(digits.Substring(2, 2), GreyChroma);
-			int blue = Convert.ToInt32(digits.Substring(4, 2), GreyChroma);
-			double alpha = digits.Length is 8 ? Convert.ToInt32(digits.Substring(6, 2), GreyChroma) / 255.0 : 1;
+			int red = Convert.ToInt32(digits[..2], 16);
+			int green = Convert.ToInt32(digits.Substring(2, 2), 16);
+			int blue = Convert.ToInt32(digits.Substring(4, 2), 16);
+			double alpha = digits.Length is 8 ? Convert.ToInt32(digits.Substring(6, 2), 16) / 255.0 : 1;
 			return new Colour(red, green, blue, alpha);
 		}
 
