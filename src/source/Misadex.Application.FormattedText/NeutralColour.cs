@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Misadex.Application.FormattedText;
@@ -63,11 +64,11 @@ internal static partial class NeutralColour {
 
 		if (Functional().Match(text) is { Success: true } functional) {
 			string[] parts = functional.Groups[1].Value.Split([',', ' ', '/'], StringSplitOptions.RemoveEmptyEntries);
-			if (parts.Length is 3 or 4 && parts.Take(3).All(part => double.TryParse(part, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)) && (parts.Length is 3 || double.TryParse(parts[3].EndsWith('%') ? parts[3][..^1] : parts[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))) {
-				int[] channels = parts.Take(3).Select(part => (int) Math.Round(double.Parse(part, System.Globalization.CultureInfo.InvariantCulture))).ToArray();
+			if (parts.Length is 3 or 4 && parts.Take(3).All(part => double.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) && (parts.Length is 3 || double.TryParse(parts[3].EndsWith('%') ? parts[3][..^1] : parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out _))) {
+				int[] channels = parts.Take(3).Select(part => (int) Math.Round(double.Parse(part, CultureInfo.InvariantCulture))).ToArray();
 				double alpha = 1;
 				if (parts.Length is 4)
-					alpha = parts[3].EndsWith('%') ? double.Parse(parts[3][..^1], System.Globalization.CultureInfo.InvariantCulture) / 100 : double.Parse(parts[3], System.Globalization.CultureInfo.InvariantCulture);
+					alpha = parts[3].EndsWith('%') ? double.Parse(parts[3][..^1], CultureInfo.InvariantCulture) / 100 : double.Parse(parts[3], CultureInfo.InvariantCulture);
 				return new Colour(channels[0], channels[1], channels[2], alpha);
 			}
 		}
