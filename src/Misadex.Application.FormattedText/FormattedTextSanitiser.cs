@@ -312,7 +312,7 @@ public sealed partial class FormattedTextSanitiser
     /// Wraps each piece of a text node that the linker names in a link, one text node at a time. Text
     /// already inside a link is left alone.
     /// </summary>
-    private static void AddLinks(IDocument document, IElement body, TextLinker links)
+    private static void AddLinks(IDocument document, IElement body, TextLinker linker)
     {
         List<IText> texts = new();
         Collect(body, texts);
@@ -320,18 +320,18 @@ public sealed partial class FormattedTextSanitiser
         foreach (IText text in texts)
         {
             string content = text.Data;
-            List<TextLink> along = links(content)
+            List<TextLink> links = linker(content)
                 .Where(link => link.Start >= 0 && link.Length > 0 && link.Start + link.Length <= content.Length && LinkAddress.IsSafe(link.Href))
                 .OrderBy(link => link.Start)
                 .ToList();
-            if (along.Count == 0)
+            if (links.Count == 0)
             {
                 continue;
             }
 
             INode? parent = text.Parent;
             int consumed = 0;
-            foreach (TextLink link in along)
+            foreach (TextLink link in links)
             {
                 if (link.Start < consumed)
                 {
